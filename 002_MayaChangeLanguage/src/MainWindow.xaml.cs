@@ -76,7 +76,7 @@ namespace MayaChangeLanguage
                 if (Thread.CurrentThread.CurrentUICulture.Name == "zh-CN")
                     comboBoxLang.Items.RemoveAt(1);
                 else if (Thread.CurrentThread.CurrentUICulture.Name == "ja-JP")
-                    comboBoxLang.Items.RemoveAt(2);
+                    comboBoxLang.Items.RemoveAt(0);
 
                 string Maya = string.Empty;
                 string Lang = string.Empty;
