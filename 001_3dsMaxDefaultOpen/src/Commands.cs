@@ -70,10 +70,10 @@ namespace _3dsMaxDefaultOpen
                     System.Windows.MessageBox.Show($"SetACL:{fullName}\r\nExitCode:{process.ExitCode}");
                 }
 
-                var baseKeyX64 = RegistryKey.OpenBaseKey(hKey, view);
+                using var baseKeyX64 = RegistryKey.OpenBaseKey(hKey, view);
                 // For example, "HKEY_CURRENT_USER\Software\X" opens "Software\X" under the base
                 // key from hKey.
-                var regKey = baseKeyX64.OpenSubKey(fullName.Remove(0, fullName.IndexOf('\\') + 1), true);
+                using var regKey = baseKeyX64.OpenSubKey(fullName.Remove(0, fullName.IndexOf('\\') + 1), true);
                 if (regKey == null) return false;
                 var registrySecurity = new RegistrySecurity();
                 IdentityReference account = new NTAccount(accountName);
@@ -122,13 +122,13 @@ namespace _3dsMaxDefaultOpen
         {
             try
             {
-                var baseKeyX64 = RegistryKey.OpenBaseKey(hKey, view);
-                var regKey = baseKeyX64.OpenSubKey(name, true);
+                using var baseKeyX64 = RegistryKey.OpenBaseKey(hKey, view);
+                using var regKey = baseKeyX64.OpenSubKey(name, true);
                 // Null means the key was not found, which is different from false.
                 if (regKey == null) return null;
                 regKey.SetValue("TestValue", "TestValue");
                 regKey.DeleteValue("TestValue");
-                regKey.CreateSubKey("TestSubKey");
+                regKey.CreateSubKey("TestSubKey").Dispose();
                 regKey.DeleteSubKey("TestSubKey");
 
                 // With the default of 1, the key and its direct children are tested. Children get

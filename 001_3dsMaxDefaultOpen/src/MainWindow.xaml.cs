@@ -65,8 +65,8 @@ namespace _3dsMaxDefaultOpen
                     return;
                 Registry.CurrentUser.DeleteSubKeyTree(FileExts + @"\UserChoice", false);
 
-                Registry.CurrentUser.CreateSubKey(@"Software\Classes\.max").SetValue("", "3dsmax");
-                Registry.CurrentUser.CreateSubKey(@"Software\Classes\3dsmax\shell\open\command").SetValue("", "\"" + Path.Combine(((ComboBoxItem)comboBoxVer.SelectedItem).Tag.ToString(), "3dsmax.exe") + "\" \"%1\"");
+                using (var key = Registry.CurrentUser.CreateSubKey(@"Software\Classes\.max")) key.SetValue("", "3dsmax");
+                using (var key = Registry.CurrentUser.CreateSubKey(@"Software\Classes\3dsmax\shell\open\command")) key.SetValue("", "\"" + Path.Combine(((ComboBoxItem)comboBoxVer.SelectedItem).Tag.ToString(), "3dsmax.exe") + "\" \"%1\"");
 
                 MessageBox.Show("设置完成", "提示", MessageBoxButton.OK, MessageBoxImage.Information);
             }
