@@ -168,12 +168,12 @@ namespace MayaChangeLanguage
                 this.buttonRun.IsEnabled = false;
                 Environment.SetEnvironmentVariable("MAYA_UI_LANGUAGE", ((ComboBoxItem)comboBoxLang.SelectedItem).ToolTip.ToString(), EnvironmentVariableTarget.Process);
                 Process.Start(((ComboBoxItem)comboBoxVer.SelectedItem).Tag.ToString() + "\\bin\\maya.exe").WaitForExit(1000 * 5);
-                this.buttonRun.IsEnabled = true;
             }
             catch (Exception ex)
             {
                 MessageBox.Show(ex.ToString(), "异常", MessageBoxButton.OK, MessageBoxImage.Error);
             }
+            this.buttonRun.IsEnabled = true;
         }
 
         private void buttonReset_Click(object sender, RoutedEventArgs e)
