@@ -70,10 +70,10 @@ namespace _3dsMaxDefaultOpen
                     System.Windows.MessageBox.Show($"SetACL:{fullName}\r\nExitCode:{process.ExitCode}");
                 }
 
-                using var baseKeyX64 = RegistryKey.OpenBaseKey(hKey, view);
+                using var baseKey = RegistryKey.OpenBaseKey(hKey, view);
                 // For example, "HKEY_CURRENT_USER\Software\X" opens "Software\X" under the base
                 // key from hKey.
-                using var regKey = baseKeyX64.OpenSubKey(fullName.Remove(0, fullName.IndexOf('\\') + 1), true);
+                using var regKey = baseKey.OpenSubKey(fullName.Remove(0, fullName.IndexOf('\\') + 1), true);
                 if (regKey == null) return false;
                 var registrySecurity = new RegistrySecurity();
                 IdentityReference account = new NTAccount(accountName);
@@ -122,8 +122,8 @@ namespace _3dsMaxDefaultOpen
         {
             try
             {
-                using var baseKeyX64 = RegistryKey.OpenBaseKey(hKey, view);
-                using var regKey = baseKeyX64.OpenSubKey(name, true);
+                using var baseKey = RegistryKey.OpenBaseKey(hKey, view);
+                using var regKey = baseKey.OpenSubKey(name, true);
                 // Null means the key was not found, which is different from false.
                 if (regKey == null) return null;
                 regKey.SetValue("TestValue", "TestValue");
