@@ -136,12 +136,12 @@ namespace _3dsMaxDefaultOpen
                 if (subLayers > 0)
                 {
                     bool? value = null;
-                    System.Collections.Generic.IEnumerable<string> subKeys = regKey.GetSubKeyNames();
+                    var subKeys = regKey.GetSubKeyNames();
                     foreach (var item in subKeys)
                     {
                         value = Commands.IsWriteReg(hKey, view, name + @"\" + item, subLayers - 1);
                         // A null child result does not count as a failure.
-                        if (value != null && value == false) return false;//检查子项
+                        if (value == false) return false;//检查子项
                     }
                 }
                 return true;
