@@ -97,16 +97,8 @@ namespace _3dsMaxDefaultOpen
             }
             catch (System.ComponentModel.Win32Exception ee)
             {
-                if (ee.ErrorCode == -2147467259)
-                {
-                    System.Windows.MessageBox.Show($"{ee.Message}\r\nErrorCode:{ee.ErrorCode}\r\nNativeErrorCode:{ee.NativeErrorCode}");
-                    return false;
-                }
-                else
-                {
-                    System.Windows.MessageBox.Show($"{ee.Message}\r\nErrorCode:{ee.ErrorCode}\r\nNativeErrorCode:{ee.NativeErrorCode}");
-                    return false;
-                }
+                System.Windows.MessageBox.Show($"{ee.Message}\r\nErrorCode:{ee.ErrorCode}\r\nNativeErrorCode:{ee.NativeErrorCode}");
+                return false;
             }
             catch (Exception error)
             {
