@@ -86,7 +86,7 @@ namespace MayaChangeLanguage
                     else if (item.StartsWith("/MAYA_UI_LANGUAGE=", StringComparison.OrdinalIgnoreCase))
                         Lang = item.Remove(0, 18).Trim();
 
-                if (!string.IsNullOrWhiteSpace(Maya) && Maya.Length == 4 &
+                if (!string.IsNullOrWhiteSpace(Maya) && Maya.Length == 4 &&
                     !string.IsNullOrWhiteSpace(Lang) && Lang.Length == 5)
                 {
                     Environment.SetEnvironmentVariable("MAYA_UI_LANGUAGE", Lang, EnvironmentVariableTarget.Process);
