@@ -14,11 +14,11 @@ namespace MayaChangeLanguage
             {
                 try
                 {
-                    bool isConsoleMode = (Environment.GetCommandLineArgs().Length > 1);
+                    bool isConsoleMode = Environment.GetCommandLineArgs().Length > 1;
                     string Version = System.Diagnostics.FileVersionInfo.GetVersionInfo(System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName).ProductVersion;
                     int PID = System.Diagnostics.Process.GetCurrentProcess().Id;
                     System.Diagnostics.Process proc = System.Diagnostics.Process.Start("Updater.exe", string.Format("{0} {1} {2} {3} {4}", "/Uri:http://www.selvora.com/Tools/MayaChangeLanguage/Update.php?version=" + Version, "/Version:" + Version, "/PID:" + PID, "/UpdateInterval:1", "/SleepTime:5000"));
-                    proc.WaitForExit(isConsoleMode ? 0 : - 1);
+                    proc.WaitForExit(isConsoleMode ? 0 : -1);
                 }
                 catch (Exception ex)
                 {
